@@ -195,7 +195,7 @@ public sealed class HymnRepository
         if (_timingFixes is null) return null;
         try
         {
-            var key = TimingFixStore.HymnKey(him.NumeroHimno);
+            var key = TimingFixStore.HymnKey(him.NumeroHimno, "");
             // The cheap existence check comes before LoadFull so hymns without records never read
             // their text file.
             if (!_timingFixes.HasRecords(Hymnal.TimingId, key)) return null;   // nothing recorded → the common path stays free
@@ -275,7 +275,7 @@ public sealed class HymnRepository
         var result = new List<Himno>();
         var r = TextUtil.ParseRange(range, Himnos.Count);
         if (r is not null)
-            for (int n = r.Value.First; n <= r.Value.Last; n++) result.Add(Himnos[n - 1]);
+            for (int n = r.Value.start; n <= r.Value.end; n++) result.Add(Himnos[n - 1]);
         return result;
     }
 

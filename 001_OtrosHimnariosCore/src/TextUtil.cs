@@ -28,6 +28,8 @@ public static class TextUtil {
         // Splitting on every '-' means a negative number like "-3-5" yields three parts and is
         // rejected.
         var parts = range.Split('-');
+        // A single number, such as a one-hymn section's "S", is the range S-S.
+        if (parts.Length == 1) parts = [parts[0], parts[0]];
         if (parts.Length != 2) return null;
         if (!int.TryParse(parts[0].Trim(), out int a) || !int.TryParse(parts[1].Trim(), out int b)) return null;
         // A reversed range such as "20-5" is read as "5-20".

@@ -171,9 +171,9 @@ public partial class SettingsPage : AppPage
                 .ToString("d", CultureInfo.CurrentUICulture)),
             DonorStatus.Inactive => Strings.T("donor_inactive"),
             DonorStatus.InvalidPin => Strings.T("donor_invalid_pin"),
-            DonorStatus.LimitReached => Strings.T("donor_limit"),
-            DonorStatus.Unreachable => Strings.T("donor_offline"),
-            DonorStatus.Empty => Strings.T("donor_empty"),
+            DonorStatus.Limit => Strings.T("donor_limit"),
+            DonorStatus.Offline => Strings.T("donor_offline"),
+            DonorStatus.Invalid => Strings.T("donor_empty"),
             _ => ""
         };
         // Only Ok is green. Every other outcome, and the empty case, uses the warning colour.

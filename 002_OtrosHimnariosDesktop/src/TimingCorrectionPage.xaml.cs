@@ -462,12 +462,12 @@ public partial class TimingCorrectionPage : AppPage
 
     private static string? MessageFor(MoveResult r) => r.Code switch
     {
-        MoveCode.HeldAfter =>
+        MoveCode.AfterNeighbour =>
             Strings.Format("timing_held_after_word", r.Neighbour ?? "", TimingCorrections.Seconds(r.NeighbourTime)),
-        MoveCode.HeldBefore =>
+        MoveCode.HeldBeforeWord =>
             Strings.Format("timing_held_before_word", r.Neighbour ?? "", TimingCorrections.Seconds(r.NeighbourTime)),
-        MoveCode.HeldAtZero => Strings.T("timing_held_at_zero"),
-        MoveCode.HeldAtEnd =>
+        MoveCode.FirstWord => Strings.T("timing_held_at_zero"),
+        MoveCode.HeldAtLastSlide =>
             Strings.Format("timing_held_at_last_slide", TimingCorrections.Seconds(r.NeighbourTime)),
         MoveCode.HeldAfterSlide =>
             Strings.Format("timing_held_after_slide", r.NeighbourNumber, TimingCorrections.Seconds(r.NeighbourTime)),
@@ -475,8 +475,8 @@ public partial class TimingCorrectionPage : AppPage
             Strings.Format("timing_held_before_slide", r.NeighbourNumber, TimingCorrections.Seconds(r.NeighbourTime)),
         MoveCode.HeldAtLastWord =>
             Strings.Format("timing_held_at_last_word", r.Neighbour ?? "", TimingCorrections.Seconds(r.NeighbourTime)),
-        MoveCode.Refused => Strings.T("timing_no_room"),
-        MoveCode.RefusedInvalid =>
+        MoveCode.NoRoom => Strings.T("timing_no_room"),
+        MoveCode.Invalid =>
             Strings.Format("timing_invalid", r.Problem?.ToString() ?? ""),
         _ => null,
     };

@@ -25,7 +25,7 @@ public static class UpdateService
             ? env : "https://downloads.example/otroshimnarios/";
         IUpdateBackend? backend;
         // If the backend cannot be built, the coordinator gets null; Start then returns early when
-        // the status is Disabled.
+        // the status is Unsupported.
         try { backend = new VelopackBackend(url); }
         catch (Exception) { backend = null; }
         var c = new UpdateCoordinator(backend, ViewerOpen);
@@ -37,7 +37,7 @@ public static class UpdateService
 
     public static void Start()
     {
-        if (Coordinator.State.Status == UpdateStatus.Disabled) return;
+        if (Coordinator.State.Status == UpdateStatus.Unsupported) return;
         var first = new System.Windows.Threading.DispatcherTimer { Interval = UpdatePolicy.FirstCheckDelay };
         // A one-shot timer for the first check; it stops itself so only the periodic timer
         // repeats.
@@ -60,7 +60,7 @@ public static class UpdateService
     private static void OnState(UpdateState state)
     {
         // Announces each ready version only once, even if the Ready state is raised again.
-        if (state.Status != UpdateStatus.Ready || state.Version == _toastedVersion) return;
+        if (state.Status != UpdateStatus.ReadyToInstall || state.Version == _toastedVersion) return;
         _toastedVersion = state.Version;
         // Toasts need a visual shell; show once a viewer isn't capturing the screen.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
