@@ -4,9 +4,18 @@ namespace OtrosHimnarios.Core;
 /// is rooted at the active Hymnal's AppType/Language.
 public static class ServerPaths
 {
+    /// <summary>
+    /// The media host, overridable through OTROS_HIMNARIOS_MEDIA_URL; an empty variable counts as
+    /// unset and a trailing slash is removed, as for <see cref="DonorService.ApiBase"/>.
+    /// </summary>
+    public static string MediaBase =>
+        Environment.GetEnvironmentVariable("OTROS_HIMNARIOS_MEDIA_URL") is { Length: > 0 } v
+            ? v.TrimEnd('/')
+            : "https://media-host.example";
+
     /// <host>/TalrarexApi/AppsResources/<AppType>/<Language>
     public static string Resources(Hymnal hymnal) =>
-        $"{"https://media-host.example"}/TalrarexApi/AppsResources/{hymnal.AppType}/{hymnal.Language}";
+        $"{MediaBase}/TalrarexApi/AppsResources/{hymnal.AppType}/{hymnal.Language}";
 
     public static string AudioStreamUrl(Hymnal hymnal, string audioType, Himno him, string quality = "HQ") =>
         AudioDownloadUrl(hymnal, audioType, quality, him);
@@ -52,6 +61,6 @@ public static class ServerPaths
         if (i < 0) return url;
         // Keeps everything from the first "/TalrarexApi/" on, including query strings, and drops
         // the original scheme and host.
-        return "https://media-host.example".TrimEnd('/') + url[i..];
+        return MediaBase + url[i..];
     }
 }
