@@ -38,7 +38,7 @@ public static class Navigation
 
         IHymnViewer viewer = viewType == "MickeCastImgs"
             ? new TextViewer(hymn)
-            : new ImageViewer(hymn, viewType, faded: false, isProof: false);
+            : new ImageViewer(hymn, viewType);
 
         ShowViewer(viewer, background);
     }
