@@ -72,8 +72,10 @@ public class DownloadTests
         Assert.Equal("/TalrarexApi/AppsResources/HAI/es/AlternateImgs/MQ/007/12.jpg", ServerPath(ServerPaths.SlideUrl(Hymnals.Infantil, "MQ", hymn, 12)));
         Assert.Equal("/TalrarexApi/AppsResources/HAA/es/NotesImgs/LQ/E3.jpg", ServerPath(ServerPaths.NotesPageUrl(Hymnals.Antiguo, "LQ", "3")));
 
-        string host = ServerPaths.Resources(Hymnals.Antiguo).Replace("/TalrarexApi/AppsResources/HAA/es", "");
-        Assert.Equal(host + "/TalrarexApi/a/b.mp3?q=1", ServerPaths.ResolveRemote("http://old.example/x/TalrarexApi/a/b.mp3?q=1"));
+        // The media host is configurable and other tests change it, so only the moved path is asserted.
+        string moved = ServerPaths.ResolveRemote("http://old.example/x/TalrarexApi/a/b.mp3?q=1");
+        Assert.DoesNotContain("old.example", moved);
+        Assert.Equal("/TalrarexApi/a/b.mp3?q=1", ServerPath(moved));
         Assert.Equal("https://elsewhere.example/b.mp3", ServerPaths.ResolveRemote("https://elsewhere.example/b.mp3"));
         Assert.Equal("", ServerPaths.ResolveRemote(""));
     }
