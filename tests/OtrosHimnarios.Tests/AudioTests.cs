@@ -22,7 +22,7 @@ public class AudioTests
     }
 
     [Fact]
-    public void StoredQualityIsCappedForANonDonorAndADonorStreamsHq()
+    public async Task StoredQualityIsCappedForANonDonorAndADonorStreamsHq()
     {
         var settings = Temp.Settings();
         Assert.Equal("MQ", settings.GetQuality("Instrumental"));
@@ -32,8 +32,9 @@ public class AudioTests
         Assert.Equal("LQ", Donor.EffectiveQuality("Cantado", "LQ", false));
         Assert.Null(Donor.StreamAudioQuality("NotesImgs", false));
 
-        // A donation on record (as a checked PIN leaves it) lifts the cap the stored HQ waited behind.
-        settings.DonorState = settings.DonorState with { UntilMs = Donor.NowMs() + 60_000 };
+        // A PIN that the test's own answer confirms lifts the cap the stored HQ waited behind.
+        string until = DateTime.UtcNow.AddDays(30).ToString("yyyy-MM-dd HH:mm:ss");
+        await DonorService.RedeemAsync(settings, "abcd-1234", (_, _, _) => Task.FromResult<string?>($$"""{"status":"ok","expDate":"{{until}}"}"""));
         Assert.Equal("HQ", settings.GetQuality("Cantado"));
         var track = AudioTrack.For(Seven, "Instrumental", new LocalFiles(settings));
         Assert.EndsWith("/Instrumental/HQ/007.mp3", track.RemoteUrl);
