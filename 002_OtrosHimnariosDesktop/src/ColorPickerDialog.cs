@@ -49,23 +49,10 @@ public static class ColorPickerDialog
             swatches.Children.Add(swatch);
         }
 
-        var buttons = new StackPanel
-        {
-            Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right,
-            Margin = new Thickness(0, 14, 0, 0),
-        };
         var cancel = ListDialogs.DialogButton(Strings.T("cancel"), false, (_, _) => dialog.DialogResult = false);
         // Escape cancels, Enter takes the colour.
         cancel.IsCancel = ok.IsDefault = true;
-        buttons.Children.Add(cancel);
-        buttons.Children.Add(ok);
-        var panel = new StackPanel { Margin = new Thickness(20) };
-        panel.Children.Add(ListDialogs.Heading(Strings.T("color")));
-        panel.Children.Add(swatches);
-        panel.Children.Add(preview);
-        panel.Children.Add(hex);
-        panel.Children.Add(buttons);
-        dialog.Content = panel;
+        ListDialogs.Fill(dialog, ListDialogs.Heading(Strings.T("color")), swatches, preview, hex, ListDialogs.Row(cancel, ok));
         return dialog.ShowDialog() == true ? chosen : null;
     }
 

@@ -144,7 +144,8 @@ public static class ListDialogs
         return Row(no, yes);
     }
 
-    private static StackPanel Row(params Button[] buttons)
+    /// <summary>Dialog buttons in a row on the right.</summary>
+    internal static StackPanel Row(params Button[] buttons)
     {
         var row = new StackPanel
         {
@@ -155,7 +156,8 @@ public static class ListDialogs
         return row;
     }
 
-    private static void Fill(Window dialog, params UIElement[] parts)
+    /// <summary>Sets the dialog's content: the parts, one under the other.</summary>
+    internal static void Fill(Window dialog, params UIElement[] parts)
     {
         var panel = new StackPanel { Margin = new Thickness(20) };
         foreach (var part in parts) panel.Children.Add(part);
