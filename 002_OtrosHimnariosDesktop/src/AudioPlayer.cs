@@ -51,7 +51,8 @@ public sealed class AudioPlayer
         ? _player.NaturalDuration.TimeSpan.TotalMilliseconds
         : Current?.DurationMs ?? 0;
 
-    public bool IsPlayingHymn(Himno him) => IsPlaying && Current?.Identifier == him.NumeroHimno;
+    public bool IsPlayingHymn(Himno him) =>
+        IsPlaying && Current?.Identifier == him.NumeroHimno && Current.HymnalId == AppServices.Hymnal.Id;
 
     public double Volume
     {

@@ -140,7 +140,7 @@ public partial class ImageViewer : UserControl, IHymnViewer
     {
         // The page indicator sits above the audio bar.
         PageIndicator.Margin = new Thickness(0, 0, 0, Math.Max(160, AudioBar.ActualHeight + 14));
-        Projector.LayoutStage(StageFrame, this, Toolbar.Height, AudioBar.ActualHeight, PreviewLayout);
+        Projector.LayoutStage(StageFrame, this, Toolbar.ActualHeight, AudioBar.ActualHeight, PreviewLayout);
     }
 
     private void ProjectorButton_Click(object sender, RoutedEventArgs e)
@@ -995,7 +995,7 @@ public partial class ImageViewer : UserControl, IHymnViewer
                 RefreshPlayerState();
                 DownloadAloneButton.Content = _files.IsDownloaded(_hymn, _audioType) ? "\uE73E" : "\uE896";
                 Toast.Show(Strings.T("playing_msg"));
-                if (_slideEngine != null && _settings.AutomaticSlideOn)
+                if (_slideEngine != null && _settings.AutomaticSlideOn && _audioType != "Instrumental")
                 {
                     // A new track starts slides from the first screen.
                     ShowPage(0, false, 0);

@@ -173,7 +173,7 @@ public partial class MainWindow : Window
     private void FollowPlayer()
     {
         var player = AudioPlayer.Instance;
-        var playing = player.IsPlaying ? player.Current?.Identifier : null;
+        var playing = player.IsPlaying && player.Current?.HymnalId == AppServices.Hymnal.Id ? player.Current.Identifier : null;
         foreach (var row in _rows) row.Follow(playing, !player.IsRunning);
     }
 

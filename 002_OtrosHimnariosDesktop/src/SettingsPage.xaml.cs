@@ -81,6 +81,8 @@ public partial class SettingsPage : AppPage
         HymnalSlides.IsChecked = hymnalType == "AlternateImgs";
         HymnalNotes.IsChecked = hymnalType == "NotesImgs";
         HymnalCard.Visibility = hymnal.HasImages ? Visibility.Visible : Visibility.Collapsed;
+        HymnalSlidesDesc.Text = Strings.T("settings_hymnal_image_desc");
+        HymnalNotesDesc.Text = Strings.T("settings_hymnal_notes_desc");
 
         // Background, reading and appearance belong to the text view — irrelevant with images
         bool showText = hymnalType == "MickeCastImgs";
@@ -161,6 +163,7 @@ public partial class SettingsPage : AppPage
     {
         bool donor = _settings.IsDonor;
         DonorDesc.Text = Strings.T(donor ? "donor_perks" : "donor_desc");
+        DonorPerks.Text = Strings.T("donor_perks");
         DonorPerks.Visibility = donor ? Visibility.Collapsed : Visibility.Visible;
         // A redeem made on this page takes priority. With none, a donor sees the active-until
         // line, and a non-donor gets a null status, which shows an empty text.
