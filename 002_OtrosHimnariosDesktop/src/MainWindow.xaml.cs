@@ -187,11 +187,51 @@ public partial class MainWindow : Window
             Navigation.OpenHymn(row.Hymn);
     }
 
+    private void HymnList_PreviewMouseRightButtonUp(object sender, MouseButtonEventArgs e)
+    {
+        if (ItemsControl.ContainerFromElement(HymnList, (DependencyObject)e.OriginalSource) is not ListBoxItem { DataContext: HymnRow row } item) return;
+        ShowRowMenu(item, row);
+        e.Handled = true;
+    }
+
     private void HymnList_KeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != Key.Enter || HymnList.SelectedItem is not HymnRow row) return;
-        Navigation.OpenHymn(row.Hymn);
+        if (e.Key is not (Key.Enter or Key.Apps) || HymnList.SelectedItem is not HymnRow row) return;
+        // The context-menu key opens the row menu under the selected row.
+        if (e.Key == Key.Apps) ShowRowMenu(HymnList.ItemContainerGenerator.ContainerFromItem(row) as FrameworkElement ?? HymnList, row);
+        else Navigation.OpenHymn(row.Hymn);
         e.Handled = true;
+    }
+
+    /// <summary>The row menu: play a hymn behind the main screen, or pause, resume and stop the playing one.</summary>
+    private void ShowRowMenu(FrameworkElement target, HymnRow row)
+    {
+        var player = AudioPlayer.Instance;
+        var title = Item(Strings.T("hymn_row_menu"), null);
+        title.IsEnabled = false;
+        var items = new List<object> { title, new Separator() };
+        if (player.IsPlayingHymn(row.Hymn))
+        {
+            items.Add(player.IsRunning
+                ? Item(Strings.T("hymn_menu_pause"), player.OnPause)
+                : Item(Strings.T("hymn_menu_play"), player.OnPlay));
+            items.Add(Item(Strings.T("hymn_menu_stop"), StopPlaying));
+        }
+        else items.Add(Item(Strings.T("hymn_menu_play"), () => PlayBehind(row.Hymn)));
+        PopUp(target, items);
+    }
+
+    /// <summary>Plays the hymn as a viewer plays a single one, with its viewer following behind the main screen.</summary>
+    private static void PlayBehind(Himno hymn)
+    {
+        AudioPlayer.Instance.PlaySingle(AudioTrack.For(hymn, AppServices.Settings.DefaultAudioType, AppServices.Files));
+        Navigation.OpenHymn(hymn, background: true);
+    }
+
+    private void StopPlaying()
+    {
+        AudioPlayer.Instance.CloseService();
+        if (ViewerInBackground) CloseViewer();
     }
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
