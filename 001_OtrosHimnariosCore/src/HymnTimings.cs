@@ -331,7 +331,7 @@ public sealed class HymnTimings
         var start = Math.Max(0, t - PlayBefore);
         // For t = 10 and next = 11, the window is 8.5 to min(14, max(11.5, 11.6)) = 11.6. For next
         // = 20, it is capped at 14.
-        var end = Math.Min(t + PlayAtMost, Math.Max(t + PlayBefore, next + PlayAfterNext));
+        var end = Math.Min(t + PlayAtMost, Math.Max(t + PlayAfter, next + PlayAfterNext));
         return new[] { Round(start), Round(end) };
     }
 

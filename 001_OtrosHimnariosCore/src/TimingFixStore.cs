@@ -210,10 +210,15 @@ public sealed class TimingFixStore
             _readStamp = info.LastWriteTimeUtc;
             _readLength = info.Length;
         }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            // A file that can't be read just now, held by another program say, keeps the table
+            // last read, so the next write doesn't drop the other hymns.
+        }
         catch (Exception)
         {
-            // An unreadable or invalid file reads as empty; the next write then replaces it with
-            // only the new content.
+            // An invalid file reads as empty; the next write then replaces it with only the new
+            // content.
             _all = [];
         }
     }

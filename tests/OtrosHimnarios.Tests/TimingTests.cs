@@ -104,6 +104,14 @@ public class TimingTests
 
         store.Write("HAA-es", "001", new TimingFixStore.Entry());
         Assert.Empty(new TimingFixStore(file).Hymns("HAA-es"));
+
+        // A file held by another program while it changes keeps what was read before, so a save
+        // then drops no other hymn.
+        store.Save("HAA-es", "002", t, new TimingFixStore.Entry());
+        File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(1));
+        using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            store.Save("HAA-es", "003", t, new TimingFixStore.Entry());
+        Assert.Equal(["002", "003"], new TimingFixStore(file).Hymns("HAA-es"));
     }
 
     [Fact]
