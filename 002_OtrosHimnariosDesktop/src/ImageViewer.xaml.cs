@@ -314,9 +314,11 @@ public partial class ImageViewer : UserControl, IHymnViewer
         if (index < 0 || index >= _pages.Count) return;
         if (_bitmaps.TryGetValue(index, out var bmp)) { onReady(bmp); return; }
         var path = _pages[index];
-        // The index is captured for the download callbacks. The page may change before a download
-        // finishes, and then the image is cached but not shown.
+        // The index and the page list are captured for the download callbacks. The page may change
+        // before a download finishes, and then the image is cached but not shown; a new list (another
+        // hymn or type) drops it, since the index would point at one of its pages.
         int expected = index;
+        var pages = _pages;
         if (path.StartsWith("http", StringComparison.OrdinalIgnoreCase))
         {
             PageLoading.Visibility = Visibility.Visible;
@@ -330,13 +332,14 @@ public partial class ImageViewer : UserControl, IHymnViewer
                     _downloading.Remove(image);
                     PageLoading.Visibility = Visibility.Collapsed;
                     if (image.CanFreeze) image.Freeze();
+                    if (pages != _pages) return;
                     _bitmaps[expected] = image;
                     // Only the screen still on display receives the late bitmap. In a spread, page
                     // 5 belongs to screen 2.
                     if (IsScreenShowing(expected)) onReady(image);
                 };
-                image.DownloadFailed += (_, _) => LoadFailed(expected, image);
-                image.DecodeFailed += (_, _) => LoadFailed(expected, image);
+                image.DownloadFailed += (_, _) => LoadFailed(expected, image, pages);
+                image.DecodeFailed += (_, _) => LoadFailed(expected, image, pages);
             }
             else
             {
@@ -359,12 +362,13 @@ public partial class ImageViewer : UserControl, IHymnViewer
     private bool IsScreenShowing(int pageIndex)
         => _spread ? pageIndex / 2 == _currentPage : pageIndex == _currentPage;
 
-    private void LoadFailed(int index, BitmapImage image)
+    private void LoadFailed(int index, BitmapImage image, List<string> pages)
     {
         _downloading.Remove(image);
+        PageLoading.Visibility = Visibility.Collapsed;
+        if (pages != _pages) return;
         // A failed page is dropped from the cache so the next visit tries again.
         _bitmaps.Remove(index);
-        PageLoading.Visibility = Visibility.Collapsed;
         if (IsScreenShowing(index))
         {
             PageError.Text = Strings.T("images_not_downloaded_msg");

@@ -24,7 +24,7 @@ public static class Sharing
             // The clipboard can be held by another process, so this may throw; the catch below
             // shows the text instead.
             Clipboard.SetText(text);
-            toast.Show(Strings.T(c.HasWeb ? "hymn_link_copied" : "hymn_text_copied"));
+            toast.Show(Strings.T(linkOnly ? "hymn_link_copied" : "hymn_text_copied"));
         }
         catch
         {

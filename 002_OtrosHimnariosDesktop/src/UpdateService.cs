@@ -44,7 +44,8 @@ public static class UpdateService
         first.Tick += async (_, _) => { first.Stop(); await Coordinator.CheckAsync(); };
         first.Start();
         var tick = new System.Windows.Threading.DispatcherTimer { Interval = UpdatePolicy.Tick };
-        tick.Tick += async (_, _) => await Coordinator.CheckAsync();
+        // A ready version not yet announced, because a viewer was open, is announced again here.
+        tick.Tick += async (_, _) => { OnState(Coordinator.State); await Coordinator.CheckAsync(); };
         tick.Start();
     }
 
@@ -61,13 +62,13 @@ public static class UpdateService
     {
         // Announces each ready version only once, even if the Ready state is raised again.
         if (state.Status != UpdateStatus.ReadyToInstall || state.Version == _toastedVersion) return;
-        _toastedVersion = state.Version;
         // Toasts need a visual shell; show once a viewer isn't capturing the screen.
         System.Windows.Application.Current?.Dispatcher.BeginInvoke(new Action(() =>
         {
             // Checked again on the dispatcher, because a viewer may have opened after the state
-            // changed.
+            // changed. The version counts as announced only once a toast shows it.
             if (ViewerOpen()) return;
+            _toastedVersion = state.Version;
             if (System.Windows.Application.Current?.MainWindow is MainWindow mw)
                 mw.Toast.Show(string.Format(Strings.T("update_ready"), state.Version));
         }));
