@@ -200,32 +200,32 @@ public sealed class AppSettings
     /// "&lt;HymnalId&gt;UserLists". Each hymnal keeps its own lists, colours and modes, and
     /// switching hymnals switches all of them.
     /// </summary>
-    private string L(string key) => HymnalId + key;
+    private string HymnalKey(string key) => HymnalId + key;
 
-    public string UserListsJson { get => GetString(L("UserLists"), ""); set => SetString(L("UserLists"), value); }
-    public string FavoritesCsv { get => GetString(L("FavoritesCSV"), ""); set => SetString(L("FavoritesCSV"), value); }
-    public string PlaylistCsv { get => GetString(L("PlayList"), ""); set => SetString(L("PlayList"), value); }
+    public string UserListsJson { get => GetString(HymnalKey("UserLists"), ""); set => SetString(HymnalKey("UserLists"), value); }
+    public string FavoritesCsv { get => GetString(HymnalKey("FavoritesCSV"), ""); set => SetString(HymnalKey("FavoritesCSV"), value); }
+    public string PlaylistCsv { get => GetString(HymnalKey("PlayList"), ""); set => SetString(HymnalKey("PlayList"), value); }
 
     public string DefaultAudioType
     {
         // A stored Instrumental for a hymnal with no instrumentals falls back to Cantado,
         // never to a type that has no files behind it.
-        get => GetStringOrNull(L("DefaultAudioType")) == "Instrumental"
+        get => GetStringOrNull(HymnalKey("DefaultAudioType")) == "Instrumental"
                && Hymnal.HasType("Instrumental")
             ? "Instrumental" : "Cantado";
         // The raw value is stored unvalidated. The getter's fallback is what keeps an unusable
         // type from reaching playback.
-        set => SetString(L("DefaultAudioType"), value);
+        set => SetString(HymnalKey("DefaultAudioType"), value);
     }
 
     public string DefaultPlayMode
     {
         // A stored value that is not one of the real modes falls back to Single.
-        get => GetString(L("DefaultPlayMode"), "Single")
+        get => GetString(HymnalKey("DefaultPlayMode"), "Single")
                is "Single" or "Random" or "Sequential"
-            ? GetString(L("DefaultPlayMode"), "Single")
+            ? GetString(HymnalKey("DefaultPlayMode"), "Single")
             : "Single";
-        set => SetString(L("DefaultPlayMode"), value);
+        set => SetString(HymnalKey("DefaultPlayMode"), value);
     }
 
     /// <summary>Whether audio is downloaded in the background as it plays, so each file
@@ -240,7 +240,7 @@ public sealed class AppSettings
     /// <param name="type">"Cantado" or "Instrumental"</param>
     public string GetQuality(string type)
     {
-        string? raw = GetStringOrNull(L(Globals.QualityPrefFor(type)));
+        string? raw = GetStringOrNull(HymnalKey(Globals.QualityPrefFor(type)));
         if (raw != "LQ" && raw != "MQ" && raw != "HQ")
             raw = IsDonor ? "HQ" : "MQ"; // first run: the standard quality
         // What is stored may be higher than what is returned. EffectiveQuality has the last word,
@@ -250,7 +250,7 @@ public sealed class AppSettings
 
     /// <summary>Stores what was chosen, even when the device may not use it yet.</summary>
     public void SetQuality(string type, string quality) =>
-        SetString(L(Globals.QualityPrefFor(type)), quality);
+        SetString(HymnalKey(Globals.QualityPrefFor(type)), quality);
 
     /// <summary>Where downloaded audio is stored. Unset means
     /// <see cref="DefaultDataDir"/>, computed on use so the settings file stays portable - a
@@ -289,7 +289,7 @@ public sealed class AppSettings
     /// Clamped on both read and write, so a hand-edited file outside 20..150 still shows a value in
     /// range, e.g. 200 reads as 150.
     /// </summary>
-    public int TextSize { get => Math.Clamp(GetInt("DefaultTextSize", 50), 20, 150); set => SetInt("DefaultTextSize", Math.Clamp(value, 20, 150)); }
+    public int TextSize { get => Math.Clamp(GetInt("DefaultTextSize", Globals.DefaultTextSize), Globals.MinTextSize, Globals.MaxTextSize); set => SetInt("DefaultTextSize", Math.Clamp(value, Globals.MinTextSize, Globals.MaxTextSize)); }
 
     /// <summary>Derived from the saved fit flag and, where that is missing, the saved text size.</summary>
     public bool TextFit
@@ -312,10 +312,10 @@ public sealed class AppSettings
     public bool AutomaticSlideOn { get => GetBool("ActiveAutomaticSlide", true); set => SetBool("ActiveAutomaticSlide", value); }
     public bool KaraokeOn { get => GetBool("ActiveKareoke", true); set => SetBool("ActiveKareoke", value); }
 
-    public uint KaraokeColor { get => GetColor(L("DefaultKareokeColor"), 0xFFFFFF00u); set => SetColor(L("DefaultKareokeColor"), value); }
-    public uint TextColor { get => GetColor(L("DefaultTextColor"), 0xFFFFFFFFu); set => SetColor(L("DefaultTextColor"), value); }
-    public uint BackgroundColor { get => GetColor(L("DefaultBackgroundColor"), 0xFF000000u); set => SetColor(L("DefaultBackgroundColor"), value); }
-    public uint BorderColor { get => GetColor(L("DefaultBorderColor"), 0xFF000000u); set => SetColor(L("DefaultBorderColor"), value); }
+    public uint KaraokeColor { get => GetColor(HymnalKey("DefaultKareokeColor"), 0xFFFFFF00u); set => SetColor(HymnalKey("DefaultKareokeColor"), value); }
+    public uint TextColor { get => GetColor(HymnalKey("DefaultTextColor"), 0xFFFFFFFFu); set => SetColor(HymnalKey("DefaultTextColor"), value); }
+    public uint BackgroundColor { get => GetColor(HymnalKey("DefaultBackgroundColor"), 0xFF000000u); set => SetColor(HymnalKey("DefaultBackgroundColor"), value); }
+    public uint BorderColor { get => GetColor(HymnalKey("DefaultBorderColor"), 0xFF000000u); set => SetColor(HymnalKey("DefaultBorderColor"), value); }
 
     /// <summary>Colors are stored as ARGB numbers; a signed value is read as its unsigned bits.</summary>
     private uint GetColor(string key, uint defaultValue)
@@ -326,8 +326,8 @@ public sealed class AppSettings
             return nativeFormat;
         // A negative number is taken as the same 32 bits, e.g. -256 becomes 0xFFFFFF00. A null or
         // unparsable value gives the default.
-        return int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int arbGFormat)
-            ? unchecked((uint)arbGFormat) : defaultValue;
+        return int.TryParse(raw, NumberStyles.Integer, CultureInfo.InvariantCulture, out int signedArgb)
+            ? unchecked((uint)signedArgb) : defaultValue;
     }
 
     private void SetColor(string key, uint value) => SetString(key, value.ToString(CultureInfo.InvariantCulture));
@@ -338,17 +338,17 @@ public sealed class AppSettings
     {
         get
         {
-            string value = GetString(L("DefaultHimnoType"), "MickeCastImgs");
+            string value = GetString(HymnalKey("DefaultHimnoType"), "MickeCastImgs");
             if (value is not ("MickeCastImgs" or "AlternateImgs" or "NotesImgs"))
                 value = "MickeCastImgs";
             // The stored choice is kept even when it is overridden, so it returns once a hymnal
             // with images is selected.
             return Hymnal.HasImages ? value : "MickeCastImgs";
         }
-        set => SetString(L("DefaultHimnoType"), value);
+        set => SetString(HymnalKey("DefaultHimnoType"), value);
     }
 
-    public string DefaultAnimation { get => GetString(L("AnimationType"), "SlideAnimationType"); set => SetString(L("AnimationType"), value); }
+    public string DefaultAnimation { get => GetString(HymnalKey("AnimationType"), "SlideAnimationType"); set => SetString(HymnalKey("AnimationType"), value); }
     public string DefaultReadMode { get => GetString("DefaultReadMode", "Horizontal") == "Vertical" ? "Vertical" : "Horizontal"; set => SetString("DefaultReadMode", value); }
 
     public string DefaultTextSlideMode { get => GetString("DefaultTextSlideMode", "Horizontal") == "Vertical" ? "Vertical" : "Horizontal"; set => SetString("DefaultTextSlideMode", value); }
@@ -439,7 +439,7 @@ public sealed class AppSettings
         DefaultBackgroundType = "Color";
         KaraokeColor = 0xFF0000FFu;
         ActiveTextShadow = false;
-        TextSize = 23;
+        TextSize = Globals.EasyTextSize;
         DefaultReadMode = "Vertical";
     }
 
@@ -451,7 +451,7 @@ public sealed class AppSettings
         KaraokeColor = 0xFFFFFF00u;
         BorderColor = 0xFF000000u;
         ActiveTextShadow = true;
-        TextSize = 70;
+        TextSize = Globals.ImmersiveTextSize;
         TextFit = true;
         DefaultReadMode = "Horizontal";
     }

@@ -24,14 +24,14 @@ public static class ServerPaths
         $"{Resources(hymnal)}/{audioType}/{quality}/{him.MediaName}{LocalFiles.AudioExtension}";
 
     public static string SlideUrl(Hymnal hymnal, string quality, Himno him, int slideNumber) =>
-        $"{Resources(hymnal)}/{"AlternateImgs"}/{quality}/{him.FullNumero}/{slideNumber:00}.jpg";
+        $"{Resources(hymnal)}/{Globals.Alternativos}/{quality}/{him.FullNumero}/{slideNumber:00}.jpg";
 
     /// <summary>
     /// Notes pages sit under the hymnal, not under a hymn folder, and their name prefix must match
     /// LocalFiles.ImageNames for local files to be found.
     /// </summary>
     public static string NotesPageUrl(Hymnal hymnal, string quality, string page) =>
-        $"{Resources(hymnal)}/{"NotesImgs"}/{quality}/{hymnal.NotesPagePrefix}{page}.jpg";
+        $"{Resources(hymnal)}/{Globals.Notas}/{quality}/{hymnal.NotesPagePrefix}{page}.jpg";
 
     /// All image URLs needed to fully download a slide/notes type for a hymn.
     public static List<string> ImageUrls(Hymnal hymnal, string quality, Himno him, string type)

@@ -57,7 +57,7 @@ public static class StanzaScreens
         // Prefer a cut after punctuation near the middle; then any cut that
         // does not strand a short word at the end; then the closest to middle.
         var options = cuts.Where(i => line.Length * 0.25 <= i && i <= line.Length * 0.75
-                                  && (After.Contains(line[i - 1]) || Before.Contains(line![i + 1])))
+                                  && (After.Contains(line[i - 1]) || Before.Contains(line[i + 1])))
                           .ToList();
         if (options.Count == 0)
             options = cuts.Where(i =>
@@ -112,8 +112,8 @@ public static class StanzaScreens
                     screens.Add(new List<string> { pending });
                     pending = null;
                 }
-                for (var i = 0; i < rows.Count; i += 2)
-                    screens.Add(rows.Skip(i).Take(2).ToList());
+                for (var i = 0; i < rows.Count; i += MaxLines)
+                    screens.Add(rows.Skip(i).Take(MaxLines).ToList());
                 continue;
             }
             if (pending == null)

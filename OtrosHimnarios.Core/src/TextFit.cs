@@ -11,7 +11,7 @@ public static class TextFit {
     // A hymn fits if its chosen size was published, or — for saves that predate the typed marker —
     // inferred from the same named sizes. An arbitrary size alone reads as a deliberate pick.
     public static bool FromSaved(bool? storedFit, int? storedSize) =>
-        storedFit ?? (storedSize is 23 or 50 or 70);
+        storedFit ?? (storedSize is Globals.EasyTextSize or Globals.DefaultTextSize or Globals.ImmersiveTextSize);
 
     // Largest size in [min, cap] for which fits() holds, 0.1 resolution — the measured HTML
     // binary search, shared so the PowerPoint fitter cannot drift from it. fits() must be

@@ -39,7 +39,7 @@ public static class TimingCorrections
             AppAuth = hymnal.AppAuth,
             Number = full.NumeroHimno,
             Title = full.Titulo,
-            Stanzas = [.. (full.Estrofas.Count > 0 ? full.Estrofas : repo.LoadFull(full)!.Estrofas)],
+            Stanzas = [.. (full.Estrofas.Count > 0 ? full.Estrofas : repo.LoadFull(full).Estrofas)],
             ShippedWords = repo.GetShippedTimesText(full) ?? [],
             ShippedSlides = repo.GetShippedTimesSlides(full) ?? [],
             AudioHq = useHq ? audio! : "",
