@@ -5,9 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using OtrosHimnarios.Core;
-using MediaPoint = System.Windows.Point;
-using WpfRect = System.Windows.Rect;
-using WpfKeyboard = System.Windows.Input.Keyboard;
 
 namespace OtrosHimnarios.Desktop;
 
@@ -30,7 +27,7 @@ public partial class ImageViewer : UserControl, IHymnViewer
     private bool _seeking;
     private bool _loaded;
     private bool _released;
-    private MediaPoint _dragStart, _dragOrigin;
+    private Point _dragStart, _dragOrigin;
     private bool _dragging, _panned;
     private DateTime _dragStartedAt;
     private bool _pianistMode;
@@ -400,7 +397,7 @@ public partial class ImageViewer : UserControl, IHymnViewer
         PageTransform.Matrix = m;
     }
 
-    private void ZoomAt(MediaPoint center, double factor)
+    private void ZoomAt(Point center, double factor)
     {
         var m = PageTransform.Matrix;
         // User zoom stays between 1× and 8× over the base fit. The factor is recomputed from the
@@ -490,9 +487,9 @@ public partial class ImageViewer : UserControl, IHymnViewer
             e.Handled = true;
             return;
         }
-        if (WpfKeyboard.Modifiers.HasFlag(ModifierKeys.Control) || _type == "NotesImgs")
+        if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control) || _type == "NotesImgs")
         {
-            if (WpfKeyboard.Modifiers.HasFlag(ModifierKeys.Control))
+            if (Keyboard.Modifiers.HasFlag(ModifierKeys.Control))
                 ZoomAt(e.GetPosition(PageHost), e.Delta > 0 ? 1.15 : 1 / 1.15);
             else
             {
@@ -523,7 +520,7 @@ public partial class ImageViewer : UserControl, IHymnViewer
         // keep working.
         if (e.ClickCount == 2 && !_pianistMode) { _userZoom = 1.0; ApplyBaseTransform(); return; }
         _dragStart = e.GetPosition(PageHost);
-        _dragOrigin = new MediaPoint(PageTransform.Matrix.OffsetX, PageTransform.Matrix.OffsetY);
+        _dragOrigin = new Point(PageTransform.Matrix.OffsetX, PageTransform.Matrix.OffsetY);
         _dragStartedAt = DateTime.UtcNow;
         _dragging = true; _panned = false;
         PageHost.CaptureMouse();
@@ -713,12 +710,11 @@ public partial class ImageViewer : UserControl, IHymnViewer
         // The cut row picked below splits the page: the top half shows rows 0 to cut, the bottom
         // half shows rows cut to the page height. For a 1543-pixel page cut at 771, the halves are
         // 771 and 772 rows.
-        int desired = FindBlankBand(bmp);
+        int cut = FindBlankBand(bmp);
         double viewW = Math.Max(1, (PageHost.ActualWidth - 12) / 2);
         double viewH = Math.Max(1, PageHost.ActualHeight);
 
-        int cut = desired;
-        int offset = bmp.PixelHeight - desired;
+        int lowerHeight = bmp.PixelHeight - cut;
         SplitLeft.Source = bmp;
         SplitLeft.Width = bmp.PixelWidth; SplitLeft.Height = bmp.PixelHeight;
         SplitRight.Source = bmp;
@@ -730,18 +726,18 @@ public partial class ImageViewer : UserControl, IHymnViewer
         m.Scale(scale, scale);
         m.Translate((viewW - bmp.PixelWidth * scale) / 2, 0);
         SplitLeftTransform.Matrix = m;
-        SplitLeft.Clip = new System.Windows.Media.RectangleGeometry(new WpfRect(0, 0, bmp.PixelWidth, cut));
+        SplitLeft.Clip = new System.Windows.Media.RectangleGeometry(new Rect(0, 0, bmp.PixelWidth, cut));
 
         // Each half gets its own contain scale, so a taller lower half ends up slightly smaller
         // than the upper one.
-        double lowerScale = Math.Min(viewW / bmp.PixelWidth, viewH / offset);
+        double lowerScale = Math.Min(viewW / bmp.PixelWidth, viewH / lowerHeight);
         var mRight = Matrix.Identity;
         mRight.Scale(lowerScale, lowerScale);
         // Shifting up by the cut row, in scaled pixels, brings the lower half to the top of its
         // column. The clip below then hides everything above the cut.
-        mRight.Translate((viewW - bmp.PixelWidth * lowerScale) / 2, -desired * lowerScale);
+        mRight.Translate((viewW - bmp.PixelWidth * lowerScale) / 2, -cut * lowerScale);
         SplitRightTransform.Matrix = mRight;
-        SplitRight.Clip = new System.Windows.Media.RectangleGeometry(new WpfRect(0, desired, bmp.PixelWidth, offset));
+        SplitRight.Clip = new System.Windows.Media.RectangleGeometry(new Rect(0, cut, bmp.PixelWidth, lowerHeight));
     }
 
     // The cut goes at the lightest row between 35% and 65% of the page height,
@@ -766,16 +762,16 @@ public partial class ImageViewer : UserControl, IHymnViewer
             int center = h / 2;
             for (int y = from; y < to; y++)
             {
-                long dark = 0;
+                long lightness = 0;
                 int row = (y - from) * stride;
                 // Every other pixel is summed. In Gray8 a higher byte is lighter, so this sum
                 // grows with the lightness of the row. A full white row 992 pixels wide gives 496
                 // × 255 = 126480.
-                for (int x = 0; x < w; x += 2) dark += pixels[row + x];
+                for (int x = 0; x < w; x += 2) lightness += pixels[row + x];
                 // Lightness is doubled, and each row away from the centre costs half the width. At
                 // width 992, a row 100 rows off centre loses 49600, so it wins only if it is
                 // clearly lighter than rows nearer the middle.
-                long score = dark * 2 - Math.Abs(y - center) * (w / 2);
+                long score = lightness * 2 - Math.Abs(y - center) * (w / 2);
                 if (score > bestScore) { bestScore = score; best = y; }
             }
             return best;

@@ -8,7 +8,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Microsoft.Win32;
 using OtrosHimnarios.Core;
-using PixelSize = System.Windows.Size;
 
 namespace OtrosHimnarios.Desktop;
 
@@ -55,14 +54,14 @@ public static class Projector
     /// The projector's size: the window's once it is laid out, otherwise the
     /// chosen screen's, or 1920×1080 when there is none.
     /// </summary>
-    public static PixelSize StageSize
+    public static Size StageSize
     {
         get
         {
             if (_window is { ActualWidth: > 0, ActualHeight: > 0 } window)
-                return new PixelSize(window.ActualWidth, window.ActualHeight);
+                return new Size(window.ActualWidth, window.ActualHeight);
 
-            return _screen is null ? new PixelSize(1920, 1080) : new PixelSize(_screen.Width, _screen.Height);
+            return _screen is null ? new Size(1920, 1080) : new Size(_screen.Width, _screen.Height);
         }
     }
 
