@@ -11,7 +11,7 @@ public partial class AboutPage : AppPage
         InitializeComponent();
 
         Logo.Source = Pictures.FromFile(Path.Combine(AppContext.BaseDirectory, "Resources", "ic_launcher.png"), 144);
-        VersionText.Text = Strings.T("about_text_2") + " 1.0.0 (Windows)";
+        VersionText.Text = Strings.T("about_text_2") + " " + Globals.AppVersion + " (Windows)";
         WebVersionCard.Visibility = AppServices.Hymnal.HasWeb ? Visibility.Visible : Visibility.Collapsed;
         // Show the current state right away, because the event only reports later changes.
         ShowUpdate(UpdateService.Coordinator.State);
@@ -76,7 +76,7 @@ public partial class AboutPage : AppPage
         // URI.
         var subject = Uri.EscapeDataString(Strings.T("support_email_title"));
         var body = Uri.EscapeDataString(
-            $"Windows {Environment.OSVersion.Version} - 1.0.0 - {AppServices.Hymnal.Name}\n\n"
+            $"Windows {Environment.OSVersion.Version} - {Globals.AppVersion} - {AppServices.Hymnal.Name}\n\n"
             + Strings.T("support_mail_body") + "\n");
         WindowExtensions.OpenExternal($"mailto:soporte@hymnal-apps.example?subject={subject}&body={body}");
     }

@@ -51,21 +51,21 @@ public partial class HymnSearchPanel : UserControl
     public static string? SearchKey(KeyEventArgs e)
     {
         var mods = Keyboard.Modifiers;
-        string? hold = null;
+        string? typed = null;
 
         if (e.Key == Key.F && mods == ModifierKeys.Control)
-            hold = "";
+            typed = "";
         else if (mods == ModifierKeys.None && e.Key is >= Key.D0 and <= Key.D9)
-            hold = ((char)('0' + (e.Key - Key.D0))).ToString();   // number row
+            typed = ((char)('0' + (e.Key - Key.D0))).ToString();   // number row
         else if (mods == ModifierKeys.None && e.Key is >= Key.NumPad0 and <= Key.NumPad9)
-            hold = ((char)('0' + (e.Key - Key.NumPad0))).ToString();
+            typed = ((char)('0' + (e.Key - Key.NumPad0))).ToString();
 
         // Marked handled so the key that opens the panel is not typed again once the box has
         // focus.
-        if (hold is not null)
+        if (typed is not null)
             e.Handled = true;
 
-        return hold;
+        return typed;
     }
 
     /// <summary>
@@ -164,7 +164,6 @@ public partial class HymnSearchPanel : UserControl
         ResultsList.Children.Clear();
         foreach (var hymn in _results)
         {
-            var chosen = hymn;
             var row = new Button
             {
                 Style = (Style)FindResource("NavButton"),
@@ -174,7 +173,7 @@ public partial class HymnSearchPanel : UserControl
                 Padding = new Thickness(10, 7, 10, 7),
             };
             AutomationProperties.SetAutomationId(row, "SearchResult" + hymn.Number);
-            row.Click += (_, _) => Choose(chosen);
+            row.Click += (_, _) => Choose(hymn);
             _rows.Add(row);
             ResultsList.Children.Add(row);
         }
@@ -186,20 +185,20 @@ public partial class HymnSearchPanel : UserControl
         Select(0);
 
         // No results: say so, and show the way of searching the lyrics
-        var inTitles = _results.Count == 0 && text.Length > 0;
+        var nothingFound = _results.Count == 0 && text.Length > 0;
         // A number with no hymn behind it gets the invalid-hymn message. Searching lyrics for
         // digits is not offered.
         var asNumber = int.TryParse(text, out _);
 
-        EmptyText.Visibility = inTitles ? Visibility.Visible : Visibility.Collapsed;
+        EmptyText.Visibility = nothingFound ? Visibility.Visible : Visibility.Collapsed;
         // The message is picked in this order: a numeric query, then a lyrics search that found
         // nothing, then the title message with its hint.
-        EmptyText.Text = !inTitles ? ""
+        EmptyText.Text = !nothingFound ? ""
         : asNumber ? Strings.T("invalid_hymn")
         : inLyrics ? Strings.T("empty_search_nothing_in_lyrics") // the lyrics were already searched
         : Strings.Format("empty_search_title", text) + "\n" + Strings.T("empty_search_hint");
 
-        LyricsButton.Visibility = inTitles && !asNumber && !inLyrics ? Visibility.Visible : Visibility.Collapsed;
+        LyricsButton.Visibility = nothingFound && !asNumber && !inLyrics ? Visibility.Visible : Visibility.Collapsed;
         // The lyrics click disables the button, so every refresh turns it back on for the next
         // search.
         LyricsButton.IsEnabled = true;

@@ -110,7 +110,7 @@ public partial class ListsPage : AppPage
         if (mine.Count > 1)
             rows.Children.Add(new TextBlock
             {
-                Text = Strings.Format("user_lists_menu_hint", 5),
+                Text = Strings.Format("user_lists_menu_hint", MainWindow.MenuListCount),
                 Style = (Style)FindResource("Caption"), TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 0, 0, 8)
             });

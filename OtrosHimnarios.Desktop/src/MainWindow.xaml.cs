@@ -14,7 +14,7 @@ namespace OtrosHimnarios.Desktop;
 /// </summary>
 public partial class MainWindow : Window
 {
-    private const int MenuListCount = 5;
+    internal const int MenuListCount = 5;
 
     private readonly UserListsStore _lists = new(AppServices.Settings);
     private List<HymnRow> _rows = [];

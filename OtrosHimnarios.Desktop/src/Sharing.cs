@@ -11,14 +11,14 @@ public static class Sharing
 
     public static void Share(Himno hymn, bool linkOnly, ToastPresenter toast)
     {
-        var c = AppServices.Hymnal;
+        var hymnal = AppServices.Hymnal;
         // A link needs a web address, so a link-only request on a hymnal without one does nothing
         // and shows no toast.
-        if (linkOnly && !c.HasWeb) return;
+        if (linkOnly && !hymnal.HasWeb) return;
 
         var text = linkOnly
-            ? HymnShare.Url(c, hymn.NumeroHimno)
-            : HymnShare.Text(hymn, c);
+            ? HymnShare.Url(hymnal, hymn.NumeroHimno)
+            : HymnShare.Text(hymn, hymnal);
         try
         {
             // The clipboard can be held by another process, so this may throw; the catch below

@@ -1475,7 +1475,7 @@ public partial class TextViewer : UserControl, IHymnViewer
             // With fit on, the step starts from the fitted size actually shown. The 20..150 clamp
             // matches the size slider.
             int size = Math.Clamp((_settings.TextFit && _horizontalReadMode
-                ? (int)Math.Round(StanzaText.FontSize) : _settings.TextSize) + (e.Delta > 0 ? 2 : -2), 20, 150);
+                ? (int)Math.Round(StanzaText.FontSize) : _settings.TextSize) + (e.Delta > 0 ? 2 : -2), Globals.MinTextSize, Globals.MaxTextSize);
             ApplyTextSize(size);
             e.Handled = true;
         }
@@ -1679,10 +1679,6 @@ public partial class TextViewer : UserControl, IHymnViewer
 
     // Fit sizes are cached per layout and available space, word widths per text:
     // resizing remeasures often, and a hymn has few screens and words.
-    private double _fitMarksWidth;
-    private Typeface _fitMarksFace = null!;
-    private double _fitMarksEm;
-    private double _fitMarksDip;
     private StageLayout _fitLayout = null!;
     private TextBlock? _fitProbe;
     private readonly Dictionary<string, double> _fitSizes = [];
